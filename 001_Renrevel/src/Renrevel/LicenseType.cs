@@ -1,0 +1,8 @@
+namespace Renrevel
+{
+    public enum LicenseType
+    {
+        Trial,
+        Full
+    }
+}
