@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Threading;
 using SyndicationLibrary;
 using Xunit;
 
@@ -30,8 +32,32 @@ namespace Tests
 
             DateTime local = new DateTime(2026, 8, 1, 10, 0, 0, DateTimeKind.Local);
             string s = Rfc822DateTime.ToString(local);
-            Assert.Matches(new Regex(@"^Sat, 01 Aug 2026 10:00:00 [+-]\d{2}00$"), s);
+            Assert.Matches(new Regex(@"^Sat, 01 Aug 2026 10:00:00 [+-]\d{4}$"), s);
             Assert.Equal(local.ToUniversalTime(), ToUtc(Rfc822DateTime.FromString(s)));
+
+            // each date carries its own offset, and English names whatever the culture.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                SetZone("Europe/Berlin");
+                Assert.Equal("Sat, 01 Aug 2026 10:00:00 +0000", Rfc822DateTime.ToString(DateTime.SpecifyKind(Utc, DateTimeKind.Utc)));
+                Assert.Equal("Thu, 15 Jan 2026 10:00:00 +0100", Rfc822DateTime.ToString(new DateTime(2026, 1, 15, 10, 0, 0, DateTimeKind.Local)));
+                Assert.Equal("Sat, 01 Aug 2026 10:00:00 +0200", Rfc822DateTime.ToString(local));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                SetZone(zone);
+            }
+        }
+
+        // Mono reads the local zone from TZ; clearing the culture's cache drops the cached zone.
+        private static void SetZone(string zone)
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            CultureInfo.CurrentCulture.ClearCachedData();
         }
     }
 }

@@ -57,8 +57,9 @@ namespace SelvoTia.Launcher
                     MessageBox.Show("Kaze to Desktop not found. Please re-install Kaze to Desktop.", "Kaze to Desktop", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
-            catch (Exception )
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "Kaze to Desktop", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {

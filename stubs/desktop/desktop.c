@@ -24,11 +24,15 @@ int GdipBitmapLockBits(void *bitmap, const GpRect *rect, unsigned int flags, int
 int GdipBitmapUnlockBits(void *bitmap, BitmapData *data);
 int GdipDisposeImage(void *image);
 int GdipCreateRegionRectI(const GpRect *rect, void **region);
+int GdipDeleteRegion(void *region);
 #define PixelFormat32bppARGB 0x26200A
 #define ImageLockModeWrite 2
 
 static Display *dpy;
 static int failed;
+/* the regions CreateRectRgn made, so that DeleteObject tells them from bitmaps. */
+typedef struct Rgn { void *region; struct Rgn *next; } Rgn;
+static Rgn *regions;
 
 /* GDI draws at once, but Xlib holds requests until its display is flushed: every display opened
    after this library loads is made synchronous (Xlib's _Xdebug), so that what a program draws into
@@ -221,9 +225,16 @@ void *SelectObject(DC *dc, void *obj)
     return old;
 }
 
-int DeleteObject(void *bitmap)
+int DeleteObject(void *obj)
 {
-    return bitmap && GdipDisposeImage(bitmap) == 0;
+    for (Rgn **r = &regions; *r; r = &(*r)->next)
+        if ((*r)->region == obj) {
+            Rgn *gone = *r;
+            *r = gone->next;
+            free(gone);
+            return GdipDeleteRegion(obj) == 0;
+        }
+    return obj && GdipDisposeImage(obj) == 0;
 }
 
 /* the window's pixels on the screen (no X window here keeps hidden ones) into the bitmap selected into dc. */
@@ -261,9 +272,12 @@ int PrintWindow(Window w, DC *dc, unsigned int flags)
 void *CreateRectRgn(int left, int top, int right, int bottom)
 {
     GpRect rect = { left, top, right - left, bottom - top };
-    void *region = NULL;
-    GdipCreateRegionRectI(&rect, &region);
-    return region;
+    Rgn *r = malloc(sizeof *r);
+    r->region = NULL;
+    GdipCreateRegionRectI(&rect, &r->region);
+    r->next = regions;
+    regions = r;
+    return r->region;
 }
 
 /* ERROR: no X window has a region. */

@@ -283,12 +283,13 @@ namespace SelvoTia
                     // SHGFI_ICON hands over an icon handle owned by the caller. It is destroyed
                     // once it has been converted, and this happens for duplicates too.
                     Win32.DestroyIcon(sfi.hIcon);
+                    Marshal.FreeCoTaskMem(pIDCurrent);
+                    pIDCurrent = IntPtr.Zero;
                 }
             } catch (Exception ex) {
                 Logger.Log(ex);
             } finally {
-                // Only the last PIDL is freed here. The earlier ones returned by Next inside the
-                // loop are not freed.
+                // Each PIDL is freed at the end of its pass; one left by a break is freed here.
                 Marshal.FreeCoTaskMem(pIDCurrent);
                 Marshal.FreeCoTaskMem(pIDLs);
                 if (iidl != null) {
@@ -363,15 +364,20 @@ namespace SelvoTia
                     IntPtr hdcTgt = IntPtr.Zero;
                     IntPtr hBitmap = IntPtr.Zero;
                     IntPtr hOrgBmp = IntPtr.Zero;
+                    IntPtr rgn = IntPtr.Zero;
                     System.Drawing.Bitmap b = null;
                     // The priority class is read fresh on every attempt, and the finally block
-                    // restores it after each one, including attempts that end in continue.
+                    // restores it after each one, including attempts that end in continue. A retry
+                    // raises it again for its capture.
                     Process cur = Process.GetCurrentProcess();
                     ProcessPriorityClass classOrg = cur.PriorityClass;
 
                     #endregion
 
                     try {
+                        if (retry > 0) {
+                            cur.PriorityClass = ProcessPriorityClass.High;
+                        }
                         hdcSrc = Win32.GetWindowDC(hWnd);
                         hdcTgt = Win32.CreateCompatibleDC(hdcSrc);
                         hBitmap =
@@ -381,7 +387,7 @@ namespace SelvoTia
 
                         // GetWindowRgn copies the window's shape into rgn only when the window has
                         // a region set. hasRgn is true just for a region that is not an error.
-                        IntPtr rgn = Win32.CreateRectRgn(0, 0, 0, 0);
+                        rgn = Win32.CreateRectRgn(0, 0, 0, 0);
                         bool hasRgn = Win32.GetWindowRgn(hWnd, rgn);
 
                         Win32.PrintWindow(hWnd, hdcTgt, 0);
@@ -401,7 +407,7 @@ namespace SelvoTia
                                 cur.PriorityClass = ProcessPriorityClass.High;
                                 Thread.Sleep(500 * retry);
                                 // The continue still runs the finally block, which frees the DCs
-                                // and the bitmap and resets the priority before the next attempt.
+                                // and the bitmap and resets the priority; the next attempt raises it.
                                 continue;
                             }
                         }
@@ -466,6 +472,7 @@ namespace SelvoTia
                         }
                         Win32.SelectObject(hdcTgt, hOrgBmp);
                         Win32.DeleteObject(hBitmap);
+                        Win32.DeleteObject(rgn);
                         Win32.DeleteDC(hdcTgt);
                         Win32.ReleaseDC(hWnd, hdcSrc);
                     }

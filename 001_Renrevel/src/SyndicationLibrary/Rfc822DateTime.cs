@@ -1,6 +1,7 @@
 namespace SyndicationLibrary
 {
     using System;
+    using System.Globalization;
 
     public class Rfc822DateTime
     {
@@ -172,14 +173,15 @@ namespace SyndicationLibrary
         
         public static string ToString(DateTime date)
         {
-            int offset = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours;
+            TimeSpan utcOffset = TimeZone.CurrentTimeZone.GetUtcOffset(date);
+            int offset = utcOffset.Hours;
             string tz = "+" + offset.ToString().PadLeft(2, '0');
-            if (offset < 0)
+            if (utcOffset < TimeSpan.Zero)
             {
                 int v = offset * -1;
                 tz = "-" + v.ToString().PadLeft(2, '0');
             }
-            return date.ToString("ddd, dd MMM yyyy HH:mm:ss " + tz.PadRight(5, '0'));
+            return date.ToString("ddd, dd MMM yyyy HH:mm:ss " + tz + Math.Abs(utcOffset.Minutes).ToString().PadLeft(2, '0'), CultureInfo.InvariantCulture);
         }
     }
 }
