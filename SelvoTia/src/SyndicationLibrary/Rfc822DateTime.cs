@@ -28,17 +28,17 @@ namespace SyndicationLibrary
             localTime = Convert.ToDateTime(date.Substring(0, index));
             if (date[index + 1] == '+')
             {
-                int counter = Convert.ToInt32(date.Substring(index + 2, 2));
-                localTime = localTime.AddHours((double)(-counter));
+                int hours = Convert.ToInt32(date.Substring(index + 2, 2));
+                localTime = localTime.AddHours(-hours);
                 int minutes = Convert.ToInt32(date.Substring(index + 4, 2));
-                localTime = localTime.AddMinutes((double)(-minutes));
+                localTime = localTime.AddMinutes(-minutes);
             }
             else if (date[index + 1] == '-')
             {
-                int counter = Convert.ToInt32(date.Substring(index + 2, 2));
-                localTime = localTime.AddHours((double)counter);
+                int hours = Convert.ToInt32(date.Substring(index + 2, 2));
+                localTime = localTime.AddHours(hours);
                 int minutes = Convert.ToInt32(date.Substring(index + 4, 2));
-                localTime = localTime.AddMinutes((double)minutes);
+                localTime = localTime.AddMinutes(minutes);
             }
             else if (date.Substring(index + 1) == "A")
             {
@@ -178,8 +178,7 @@ namespace SyndicationLibrary
             string tz = "+" + offset.ToString().PadLeft(2, '0');
             if (utcOffset < TimeSpan.Zero)
             {
-                int v = offset * -1;
-                tz = "-" + v.ToString().PadLeft(2, '0');
+                tz = "-" + (-offset).ToString().PadLeft(2, '0');
             }
             return date.ToString("ddd, dd MMM yyyy HH:mm:ss " + tz + Math.Abs(utcOffset.Minutes).ToString().PadLeft(2, '0'), CultureInfo.InvariantCulture);
         }
