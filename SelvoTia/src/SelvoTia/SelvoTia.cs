@@ -240,8 +240,7 @@ namespace SelvoTia
                 isfDesktop.EnumObjects(
                     IntPtr.Zero, (uint) (ShellApi.SHCONTF.SHCONTF_FOLDERS | ShellApi.SHCONTF.SHCONTF_NONFOLDERS), out enumId);
 
-                object o = Marshal.GetTypedObjectForIUnknown(enumId, Type.GetType("ShellLib.IEnumIDList"));
-                iidl = (IEnumIDList) o;
+                iidl = (IEnumIDList) Marshal.GetTypedObjectForIUnknown(enumId, Type.GetType("ShellLib.IEnumIDList"));
 
                 while (iidl.Next(1, out pIDCurrent, out pIDLs) == NOERROR) {
                     Application.DoEvents();
@@ -547,7 +546,7 @@ namespace SelvoTia
 
                 m_capWallpaper = new CapturedWallpaper();
                 using (Image img = Image.FromFile(wallpaperFile, false)) {
-                    string fn = String.Format("wallpaper.png");
+                    string fn = "wallpaper.png";
                     string file = Path.Combine(m_dir, fn);
                     img.Save(file, ImageFormat.Png);
 
